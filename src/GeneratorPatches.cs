@@ -392,7 +392,7 @@ namespace ElsaRa
             try
             {
                 DungeonProfile p = c.Profile;
-                __instance.m_zoneCenter.y += p.CenterOffsetY;
+                __instance.m_zoneCenter.y = c.ZoneCenter.y + p.CenterOffsetY;
 
                 var all = Available;
                 // The copy is taken before PlaceOneRoomPrefix can remove chambers from the live

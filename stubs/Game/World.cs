@@ -35,8 +35,8 @@ public static class World
         AddRoom("forestcrypt_Hall03", Crypt, 12, 8, 12, four);
         AddRoom("forestcrypt_Hall04", Crypt, 8, 8, 8, three);
         // a level (8 m) up from the low doorway, and two levels down into the chasm
-        AddRoom("forestcrypt_Stairs1", Crypt, 8, 16, 12, new[] { D(0, -4, -6, 180), D(0, 4, 6, 0) });
-        AddRoom("forestcrypt_Chasm01", Crypt, 8, 24, 12, new[] { D(0, 8, -6, 180), D(0, -8, 6, 0) }, "Spawner_Skeleton");
+        AddRoom("forestcrypt_Stairs1", Crypt, 8, 16, 12, new[] { D(0, -4, -6, 180), D(0, 4, 6, 0), D(4, 4, 2, 90) });
+        AddRoom("forestcrypt_Chasm01", Crypt, 8, 24, 12, new[] { D(0, 8, -6, 180), D(0, -8, 6, 0), D(4, -8, 2, 90) }, "Spawner_Skeleton");
         for (int i = 1; i <= 5; i++)
             AddRoom($"forestcrypt_BurialChamber0{i}", Crypt, 8, 8, 8, new[] { D(0, 0, -4, 180) }, "Pickable_SurtlingCoreStand", "TreasureChest_forestcrypt");
         AddRoom("forestcrypt_EndCap", Crypt, 4, 8, 0.2f, new[] { D(0, 0, -0.1f, 180) }).m_endCap = true;
