@@ -266,8 +266,8 @@ namespace UnityEngine
     /// </summary>
     public static class Frame
     {
-        public static float Time { get; private set; }
-        public static int Count { get; private set; }
+        private static float Time;
+        private static int Count;
 
         private sealed class Routine
         {
