@@ -89,8 +89,9 @@ namespace BepInEx.Configuration
         public string GetSerializedValue() => Format(BoxedValue);
 
         // A text that is not a value of the entry's type throws FormatException.
-        public void SetSerializedValue(string value) =>
-            BoxedValue = Convert.ChangeType(value.Trim(), SettingType, CultureInfo.InvariantCulture);
+        public void SetSerializedValue(string value) => BoxedValue = Parse(value);
+
+        internal object Parse(string text) => Convert.ChangeType(text.Trim(), SettingType, CultureInfo.InvariantCulture);
 
         internal static string Format(object value) =>
             value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
@@ -132,7 +133,7 @@ namespace BepInEx.Configuration
         // A value from the file is taken without raising SettingChanged.
         internal void Load(string text)
         {
-            try { _value = Clamp((T)Convert.ChangeType(text.Trim(), typeof(T), CultureInfo.InvariantCulture)); }
+            try { _value = Clamp((T)Parse(text)); }
             catch (Exception e) when (e is FormatException || e is OverflowException) { }
         }
     }
