@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace ElsaRa.Core
 {
-    // Burial chambers: recognised by name, capped by MaxChambers.
+    // Погребальные камеры: узнаются по имени, их число ограничено MaxChambers.
     public static class Chambers
     {
         /// <summary>

@@ -2,7 +2,7 @@ using System;
 
 namespace ElsaRa.Core
 {
-    // Fingerprint of a layout, to compare a trial with what was saved to the world.
+    // Отпечаток раскладки, чтобы сравнить пробную с той, что сохранена в мир.
     public sealed class LayoutFingerprint
     {
         ulong _hash = 14695981039346656037UL;   // FNV-1a offset basis

@@ -7,14 +7,14 @@ using static System.FormattableString;
 
 namespace ElsaRa.Core
 {
-    // What StatSummary.Of fills; all zero with Count 0 for no values.
+    // Что заполняет StatSummary.Of; без значений всё по нулям и Count 0.
     public struct Summary
     {
         public int Count;
         public double Mean, P10, P50, P90, Min, Max;
     }
 
-    // Measurement report tables. Profiles in order of first appearance, invariant numbers.
+    // Таблицы отчёта замера. Профили в порядке первого появления, числа в инвариантной культуре.
     public static class MeasureReport
     {
         const string Cores = "Pickable_SurtlingCoreStand";

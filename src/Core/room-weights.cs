@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace ElsaRa.Core
 {
-    // Room weights from the config, "name:weight" entries split by commas.
+    // Веса комнат из настроек: записи «имя:вес» через запятую.
     public static class RoomWeights
     {
         /// <summary>

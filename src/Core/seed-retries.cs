@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ElsaRa.Core
 {
-    // One trial layout: the seed it was built from and what came out.
+    // Одна пробная раскладка: зерно, из которого она построена, и что вышло.
     public readonly struct SeedTrial
     {
         public int Seed { get; }
@@ -18,7 +18,7 @@ namespace ElsaRa.Core
         }
     }
 
-    // Retrying a crypt with other seeds until it reaches the size targets.
+    // Повтор склепа с другими зёрнами, пока он не достигнет целевого размера.
     public static class RetryPolicy
     {
         public static bool Active(int targetRooms, int targetChambers, int retries) =>
