@@ -31,8 +31,9 @@ while ((line = Console.ReadLine()) != null)
                     break;
                 }
                 var at = new Vector3(Number(words[2]), 5000f, Number(words[3]));
+                int seed = int.Parse(words[4], CultureInfo.InvariantCulture);
                 GameObject dungeon = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
-                dungeon.GetComponent<DungeonGenerator>().Generate(int.Parse(words[4], CultureInfo.InvariantCulture), ZoneSystem.SpawnMode.Full);
+                dungeon.GetComponent<DungeonGenerator>().Generate(seed, ZoneSystem.SpawnMode.Full);
                 break;
             case "set" when words.Length == 4:
                 // a setting changed while running, as a configuration manager does
@@ -57,4 +58,4 @@ while ((line = Console.ReadLine()) != null)
     }
 }
 
-static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+static float Number(string text) => float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
