@@ -46,7 +46,7 @@ namespace ElsaRa
         }
 
         [HarmonyPatch(typeof(DungeonGenerator), nameof(DungeonGenerator.GenerateRooms)),
-         HarmonyPrefix, HarmonyPriority(800)]
+         HarmonyPrefix, HarmonyPriority(Priority.First)]
         private static void RoomsPrefix()
         {
             // Overwritten on every call, so only the last GenerateRooms is timed.
