@@ -10,7 +10,7 @@ namespace ElsaRa
         /// <summary>
         /// If the field is not found, Available is false and Next must not be called.
         /// </summary>
-        static readonly System.Reflection.FieldInfo NextUidField = AccessTools.Field(typeof(ZDOMan), "m_nextUid");
+        static readonly FieldInfo NextUidField = AccessTools.Field(typeof(ZDOMan), "m_nextUid");
 
         public static bool Available => NextUidField != null;
         public static uint Next => (uint)NextUidField.GetValue(ZDOMan.instance);
@@ -21,10 +21,10 @@ namespace ElsaRa
         /// </summary>
         public static int CountExisting(uint first, uint last)
         {
-            var seed = ZDOMan.GetSessionID();
+            var session = ZDOMan.GetSessionID();
             var count = 0;
             for (uint uid = first; uid < last; uid++)
-                if (ZDOMan.instance.GetZDO(new ZDOID(seed, uid)) != null)
+                if (ZDOMan.instance.GetZDO(new ZDOID(session, uid)) != null)
                     count++;
             return count;
         }
