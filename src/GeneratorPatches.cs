@@ -150,7 +150,7 @@ namespace ElsaRa
                         Utils.GetPrefabName(__instance.gameObject),
                         (int)__instance.m_themes,
                         __instance.m_algorithm == DungeonGenerator.Algorithm.Dungeon);
-                    if (role != "ForestCrypt") return;
+                    if (role != ProfileMatcher.ForestCryptProfile) return;
                     profile = PluginConfig.ForestCrypt;
                 }
 

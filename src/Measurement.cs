@@ -170,7 +170,7 @@ internal static class Measurement
             return null;
         }
 
-        var prefab = ZNetScene.instance.GetPrefab("DG_ForestCrypt");
+        var prefab = ZNetScene.instance.GetPrefab(ProfileMatcher.ForestCryptPrefab);
         if (prefab == null || prefab.GetComponent<DungeonGenerator>() == null)
         {
             Plugin.Log.LogError("Замер: нет префаба DG_ForestCrypt.");
