@@ -366,8 +366,7 @@ internal static class Measurement
     private static int InstanceCount()
     {
         // m_instances is read through the non-generic IDictionary, so only Count is needed.
-        var dict = (System.Collections.IDictionary)InstancesField.GetValue(ZNetScene.instance);
-        return dict.Count;
+        return ((IDictionary)InstancesField.GetValue(ZNetScene.instance)).Count;
     }
 }
 

@@ -45,7 +45,7 @@ namespace ElsaRa.Core
             RequiredChambers == null && MaxChambers <= 0 && ExtraThemes.Count == 0 && !RetriesActive;
 
         public int? EffectiveRequiredChambers =>
-            RequiredChambers == null ? (int?)null : Chambers.ClampRequired(RequiredChambers.Value, MaxChambers);
+            RequiredChambers == null ? null : Chambers.ClampRequired(RequiredChambers.Value, MaxChambers);
 
         public string Describe()
         {
